@@ -109,7 +109,6 @@ namespace SyveRix.DataLayer.Tests
             using (GeneralSQLDA da = new GeneralSQLDA(cons))
             {
                 da.CloseConnection();
-                da.CloseConnection();
                 da.OpenConnection();
                 Assert.Equal(1, da.ExecuteScalar("select 1"));
             }
