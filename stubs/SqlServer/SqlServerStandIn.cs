@@ -256,10 +256,12 @@ namespace SyveRix.DataLayer.Stubs
         }
         private void Value(byte[] t, object v)
         {
-            // nvarchar(max) goes as PLP: total length, chunks of length and bytes, then length 0.
-            byte[] b = v == null || v == DBNull.Value ? null : Encoding.Unicode.GetBytes(Convert.ToString(v, CultureInfo.InvariantCulture));
+            if (v == DBNull.Value)
+                v = null;
             if (t[0] == 0xE7)
             {
+                // nvarchar(max) goes as PLP: total length, chunks of length and bytes, then length 0.
+                byte[] b = v == null ? null : Encoding.Unicode.GetBytes(Convert.ToString(v, CultureInfo.InvariantCulture));
                 w.Write(b == null ? -1L : b.Length);
                 if (b?.Length > 0)
                 {
@@ -269,13 +271,17 @@ namespace SyveRix.DataLayer.Stubs
                 if (b != null)
                     w.Write(0);
             }
+            else if (v == null)
+                w.Write((byte)0);
             else
             {
-                w.Write(b == null ? (byte)0 : t[1]);
-                if (b != null && t[0] == 0x6D)
+                w.Write(t[1]);
+                if (t[0] == 0x6D)
                     w.Write(Convert.ToDouble(v));
-                else if (b != null)
-                    w.Write(t[1] == 4 ? BitConverter.GetBytes(Convert.ToInt32(v)) : BitConverter.GetBytes(Convert.ToInt64(v)));
+                else if (t[1] == 4)
+                    w.Write(Convert.ToInt32(v));
+                else
+                    w.Write(Convert.ToInt64(v));
             }
         }
         private void Name(string s)
