@@ -52,8 +52,10 @@ namespace SyveRix.DataLayer
             string retval=rawstr;
             // Replacements run in row order, each on the output of the one before. With rows
             // "a"->"b" then "b"->"c", the input "a" becomes "c".
+            // An entry without a name loads as an empty name, which replaces nothing.
             foreach (DataRow dr in _dictionary.Rows)
-                retval=retval.Replace(dr[0].ToString(), dr[1].ToString());
+                if (dr[0].ToString() != "")
+                    retval=retval.Replace(dr[0].ToString(), dr[1].ToString());
 
             return retval;
         }

@@ -10,6 +10,10 @@ namespace SyveRix.DataLayer.Tests
         {
             // The second row replaces what the first one brought in.
             Assert.Equal("select * from ORDERS_2026", new Dictionary("N2M").DODICTO("select * from @@Table"));
+            // An entry without a name loads as an empty name, and replaces nothing.
+            Dictionary d = new Dictionary("N2M");
+            d._dictionary.Rows.Add("", "x");
+            Assert.Equal("select * from ORDERS_2026", d.DODICTO("select * from @@Table"));
         }
 
         [Fact]
