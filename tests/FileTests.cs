@@ -9,9 +9,9 @@ namespace SyveRix.DataLayer.Tests
         public void DictionaryReplacesRowsOfTheTypeInFileOrder()
         {
             // The second row replaces what the first one brought in.
-            Assert.Equal("select * from ORDERS_2026", new Dictionary("N2M").DODICTO("select * from @@Table"));
-            // An entry without a name loads as an empty name, and replaces nothing.
             Dictionary d = new Dictionary("N2M");
+            Assert.Equal("select * from ORDERS_2026", d.DODICTO("select * from @@Table"));
+            // An entry without a name loads as an empty name, and replaces nothing.
             d._dictionary.Rows.Add("", "x");
             Assert.Equal("select * from ORDERS_2026", d.DODICTO("select * from @@Table"));
         }
