@@ -175,8 +175,7 @@ namespace SyveRix.DataLayer
         public SqlConnection CopyConnection()
         {
             // The copy is not opened here. The caller owns it and must open and dispose it.
-            SqlConnection res = new SqlConnection(conn.ConnectionString);
-            return res;
+            return new SqlConnection(conn.ConnectionString);
         }
 
         public SqlCommand CreateCommand()
@@ -389,8 +388,7 @@ namespace SyveRix.DataLayer
             // The caller's connection and transaction are always replaced, unlike in GeneralSQLDA.
             cmd.Connection = conn;
             cmd.Transaction = trans;
-            int res=cmd.ExecuteNonQuery();
-            return res;
+            return cmd.ExecuteNonQuery();
         }
         public int ExecuteNonQuery(string sql)
         {
@@ -411,8 +409,7 @@ namespace SyveRix.DataLayer
         {
             cmd.Connection = conn;
             cmd.Transaction=trans;
-            object res = cmd.ExecuteScalar();
-            return res;
+            return cmd.ExecuteScalar();
         }
         public object ExecuteScalar(string sql)
         {
