@@ -1,5 +1,5 @@
 // Stand-in for SQL Server, for this library's tests and example only: a TCP server on 127.0.0.1 that
-// speaks the part of TDS 7.4 that System.Data.SqlClient uses for the library's jobs and hands every
+// speaks the part of TDS 7.4 that System.Data.SqlClient uses for the library's calls and hands every
 // statement on to SQLite, in the file it is given. Start: dotnet SqlServer.dll PORT FILE
 using System;
 using System.Collections.Generic;
